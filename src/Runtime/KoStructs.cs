@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Chimera.Core;
-using UnityEngine.SceneManagement;
 
 namespace Chimera.Unity
 {

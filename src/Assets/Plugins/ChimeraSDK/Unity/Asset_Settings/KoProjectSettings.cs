@@ -46,7 +46,7 @@ namespace Chimera.Unity
 		}
 		static PropertyInfo _unityGetBuildTargetProperty;
 
-		public static string GetCurrentPlatform(bool allowEditorAsResult)
+		public static string GetCurrentPlatform(bool allowEditorAsResult = false)
 		{
 			string currentPlatform = "Unknown";
 			if (Application.isEditor)
