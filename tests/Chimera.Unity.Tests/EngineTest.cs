@@ -78,9 +78,10 @@ namespace Chimera.Unity.Tests
         /// <summary>
         /// Adds the loader as a game's scene holds it and runs frames until LOADING_COMPLETE
         /// </summary>
-        protected static ChimeraLoader StartLoader()
+        protected static ChimeraLoader StartLoader(int maxParallelLoadables = 25)
         {
             var loader = new GameObject("Chimera").AddComponent<ChimeraLoader>();
+            loader.maxParallelLoadables = maxParallelLoadables;
             Assert.True(EngineHost.RunFramesUntil(() => EventCount(ChimeraLoader.LOADING_COMPLETE) > 0));
             return loader;
         }

@@ -255,6 +255,7 @@ namespace Chimera.Unity
                     {
                         var loader = inProgressLinkedListNode.Value;
                         var loadableWithSettings = loader.loadable as ILoadableModuleWithSettings;
+                        var nextLinkedListNode = inProgressLinkedListNode.Next;
 
                         if (loader.isRunning)
                         {
@@ -267,14 +268,7 @@ namespace Chimera.Unity
                         else
                         {
                             m_completedLoaders.Add(loader.loadable.GetType().Name);
-                            var nodeToRemove = inProgressLinkedListNode;
-                            inProgressLinkedListNode = inProgressLinkedListNode.Previous;
-                            inProgressLoaders.Remove(nodeToRemove);
-
-                            if(inProgressLinkedListNode == null && inProgressLoaders.Count > 0)
-                            {
-                                inProgressLinkedListNode = inProgressLoaders.First;
-                            }
+                            inProgressLoaders.Remove(inProgressLinkedListNode);
 
                             if (loader.context.isSuccessful)
                             {
@@ -300,7 +294,7 @@ namespace Chimera.Unity
                             }
                         }
 
-                        inProgressLinkedListNode = inProgressLinkedListNode?.Next;
+                        inProgressLinkedListNode = nextLinkedListNode;
                     }
                 }
 
