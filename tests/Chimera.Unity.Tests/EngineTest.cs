@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using Chimera.Core;
 using Chimera.Core.Analytics;
 using Chimera.Core.Security;
@@ -29,6 +28,14 @@ namespace Chimera.Unity.Tests
         protected EngineTest()
         {
             Console.SetOut(m_console);
+            ResetEngine();
+        }
+
+        /// <summary>
+        /// A new start of the game: the engine and the SDK's static state begin again, the data folder stays
+        /// </summary>
+        protected void ResetEngine()
+        {
             EngineHost.Reset();
             EngineHost.SetApplication(persistentDataPath: dataPath);
             KoUnityLogger.Clear();
@@ -56,8 +63,8 @@ namespace Chimera.Unity.Tests
         protected static KoProjectSettings CreateSettings(params (Type type, int priority)[] modules)
         {
             var keychain = ScriptableObject.CreateInstance<KoUnityKeychain>();
-            keychain.SetKey("Key", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
-            keychain.SetKey("IV", Convert.ToBase64String(RandomNumberGenerator.GetBytes(16)));
+            keychain.SetKey("Key", Convert.ToBase64String(new byte[32]));
+            keychain.SetKey("IV", Convert.ToBase64String(new byte[16]));
 
             var settings = ScriptableObject.CreateInstance<KoProjectSettings>();
             settings.cryptographyKeychain = keychain;
