@@ -235,7 +235,7 @@ namespace Chimera.Unity.Store
 							break;
 
 						case ValidationMode.RequireOne:
-							successful = successful || wasSuccessful;
+							successful = wasSuccessful;
 							if( successful )
 							{
 								goto exitValidationLoop;
