@@ -6,7 +6,6 @@ using Chimera.Core;
 using Chimera.Core.Analytics;
 using Chimera.Core.Security;
 using Chimera.Core.Serialization;
-using Chimera.Unity;
 using Chimera.Unity.Security;
 using Chimera.Unity.Serialization;
 using UnityEngine;
@@ -41,6 +40,7 @@ namespace Chimera.Unity.Tests
             KoUnityLogger.Clear();
             KoSingletonBase<KoSaveSystem>.instance = null;
             KoCryptography.encryptor = KoCryptography.decryptor = null;
+            KoEvents.supportsEventHistory = false;
             KoEvents.eventHistory.Clear();
             KoAnalytics.pendingRevenueTransactions.Clear();
             typeof(KoDiskSaveDestination).GetField("snapshots", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);

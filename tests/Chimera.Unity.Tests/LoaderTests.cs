@@ -6,7 +6,6 @@ using Chimera.Core.Analytics;
 using Chimera.Core.LiveOps;
 using Chimera.Core.Security;
 using Chimera.Core.Store;
-using Chimera.Unity;
 using UnityEngine;
 using Xunit;
 

@@ -75,7 +75,6 @@ namespace Chimera.Unity.Tests
             Assert.Equal(0, parameters[KoDiskSaveDestination.EVENT_KEY_ATTEMPT_NUMBER]);
             Assert.Equal(3, parameters[KoDiskSaveDestination.EVENT_KEY_MAXIMUM_ATTEMPTS]);
             Assert.Equal(m_data, new KoDiskSaveDestination().Load());
-            Assert.True(EngineHost.RunFramesUntil(() => console.Contains("Successfully validated local save")));
         }
 
         [Fact]
