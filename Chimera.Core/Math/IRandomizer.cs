@@ -13,11 +13,3 @@ namespace Chimera.Core.Math
         int Range(int min, int max);
     }
 }
-
-namespace Chimera.Core
-{
-    public static class KoRandomizer
-    {
-        public static Math.IRandomizer activeRandomizer;
-    }
-}

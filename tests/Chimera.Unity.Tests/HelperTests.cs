@@ -158,6 +158,11 @@ namespace Chimera.Unity.Tests
             KoUnityLogger.RemoveLogsFromCategory("Net");
             Assert.Empty(KoUnityLogger.GetLogList("Net"));
             Assert.Equal(3, KoUnityLogger.GetLogList(KoUnityLogger.ALL).Count);
+
+            KoLogger.useStackTraces = true;
+            KoLogger.Log("traced");
+            KoLogger.useStackTraces = false;
+            Assert.Contains(nameof(UnityLoggerFilesLogsByCategory), KoUnityLogger.GetLogList(KoUnityLogger.UNCATEGORIZED).Last.Value.stackTrace);
         }
 
         [Fact]
