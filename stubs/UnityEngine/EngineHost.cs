@@ -64,10 +64,7 @@ namespace UnityEngine
             coroutines.RemoveAll(coroutine => coroutine.isDone);
 
             GUILayout.labels.Clear();
-            foreach (var behaviour in objects.OfType<MonoBehaviour>().ToArray())
-            {
-                SendMessage(behaviour, "OnGUI");
-            }
+            Broadcast("OnGUI");
 
             realtime += FRAME_SECONDS;
         }
@@ -89,10 +86,7 @@ namespace UnityEngine
         /// </summary>
         public static void SendApplicationFocus(bool hasFocus)
         {
-            foreach (var behaviour in objects.OfType<MonoBehaviour>().ToArray())
-            {
-                SendMessage(behaviour, "OnApplicationFocus", hasFocus);
-            }
+            Broadcast("OnApplicationFocus", hasFocus);
         }
 
         public static void AddResource(string path, Object asset)
@@ -132,6 +126,14 @@ namespace UnityEngine
             GUILayout.labels.Clear();
             realtime = 0;
             SetApplication();
+        }
+
+        static void Broadcast(string methodName, params object[] args)
+        {
+            foreach (var behaviour in objects.OfType<MonoBehaviour>().ToArray())
+            {
+                SendMessage(behaviour, methodName, args);
+            }
         }
 
         /// <summary>
