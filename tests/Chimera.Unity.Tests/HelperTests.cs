@@ -103,7 +103,7 @@ namespace Chimera.Unity.Tests
 
             Assert.True(manager.destroyed);
             Assert.Null(manager.transform);
-            Assert.False(gameObject);
+            Assert.True(gameObject);
             Assert.Equal(0, manager.events);
         }
 

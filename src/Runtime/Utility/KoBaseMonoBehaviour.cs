@@ -43,7 +43,6 @@ namespace Chimera.Unity
         {
             if (Application.isPlaying)
             {
-                Destroy(m_gameObject);
                 m_gameObject = null;
                 m_transform = null;
 
