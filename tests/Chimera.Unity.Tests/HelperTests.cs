@@ -237,8 +237,9 @@ namespace Chimera.Unity.Tests
         [Fact]
         public void DateAndTimeSpanSurviveSerialization()
         {
-            var date = new DateTime(2026, 12, 11, 8, 30, 15);
-            Assert.Equal(date, (DateTime)UnitySerializeRoundTrip((UnityDateTime)date, out string dateLabel));
+            var date = new DateTime(2026, 12, 11, 8, 30, 15, 250, DateTimeKind.Utc);
+            DateTime restoredDate = UnitySerializeRoundTrip((UnityDateTime)date, out string dateLabel);
+            Assert.Equal((date, date.Kind), (restoredDate, restoredDate.Kind));
             Assert.Equal(date.ToString("F"), dateLabel);
 
             var span = new TimeSpan(1, 2, 3, 4, 5);

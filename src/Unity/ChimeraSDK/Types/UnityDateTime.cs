@@ -1,5 +1,6 @@
 using UnityEngine;
 using Chimera.Core;
+using System.Globalization;
 
 namespace Chimera.Unity
 {
@@ -17,12 +18,12 @@ namespace Chimera.Unity
 
 		public void OnBeforeSerialize()
 		{
-			m_dateTimeEncoded = m_dateTime.ToString();
+			m_dateTimeEncoded = m_dateTime.ToString("o", CultureInfo.InvariantCulture);
 		}
 
 		public void OnAfterDeserialize()
 		{
-			m_isEncodingValid = System.DateTime.TryParse(m_dateTimeEncoded, out m_dateTime);
+			m_isEncodingValid = System.DateTime.TryParse(m_dateTimeEncoded, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out m_dateTime);
 			m_previewLabel = m_dateTime.ToString("F");
 		}
 
@@ -33,7 +34,7 @@ namespace Chimera.Unity
 
 		public static explicit operator UnityDateTime(System.DateTime dateTime)
 		{
-			return new UnityDateTime { m_dateTime = dateTime, m_dateTimeEncoded = dateTime.ToString(), m_previewLabel = dateTime.ToString("F"), m_isEncodingValid = true, };
+			return new UnityDateTime { m_dateTime = dateTime, m_dateTimeEncoded = dateTime.ToString("o", CultureInfo.InvariantCulture), m_previewLabel = dateTime.ToString("F"), m_isEncodingValid = true, };
 		}
 	}
 }
