@@ -298,8 +298,7 @@ namespace Chimera.Unity
                     }
                 }
 
-                int maxParallel = maxParallelLoadables;
-                if (allowUnblockedLoaders && inProgressLoaders.Count < maxParallel && pendingLoaders.Count > 0)
+                if (allowUnblockedLoaders && inProgressLoaders.Count < maxParallelLoadables && pendingLoaders.Count > 0)
                 {
                     ILoadableModuleWithSettings pendingLoadableWithSettings = pendingLoaders.Peek() as ILoadableModuleWithSettings;
 
