@@ -578,12 +578,12 @@ namespace Chimera.Unity
             {
                 switch (KoProjectSettings.GetCurrentPlatform())
                 {
-                    case "iOS":
+                    case KoPlatformConstants.IOS:
                         {
                             KoStoreUtility.currentStoreName = "iOS:AppStore";
                             break;
                         }
-                    case "Android":
+                    case KoPlatformConstants.ANDROID:
                         {
                             KoStoreUtility.currentStoreName = "Android:GooglePlay";
                             break;

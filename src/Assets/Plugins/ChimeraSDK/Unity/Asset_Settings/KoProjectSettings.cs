@@ -53,7 +53,7 @@ namespace Chimera.Unity
 			{
 				if (allowEditorAsResult)
 				{
-					currentPlatform = "Editor";
+					currentPlatform = KoPlatformConstants.EDITOR;
 				}
 				else
 				{
