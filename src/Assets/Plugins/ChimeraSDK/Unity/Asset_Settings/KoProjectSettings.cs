@@ -294,7 +294,7 @@ namespace Chimera.Unity
 			for (int i = 0; i < modules.Count; ++i)
 			{
 				var moduleInfo = modules[i];
-				if (moduleInfo != null && (Chimera.Core.HashedString)moduleInfo.fullyQualifiedName == fullyQualifiedName && (Chimera.Core.HashedString)moduleInfo.guid == guid)
+				if (moduleInfo != null && moduleInfo.fullyQualifiedName == fullyQualifiedName && moduleInfo.guid == guid)
 				{
 					info = moduleInfo;
 					break;
