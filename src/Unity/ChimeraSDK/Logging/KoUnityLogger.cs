@@ -39,28 +39,25 @@ namespace Chimera.Unity
 		public static void Log(KoLogger.LogEntry logEntry)
 		{
 			var logList = GetLogList(logEntry.category);
-			var messageToLog = logEntry.message;
 			logList.AddLast(logEntry);
 			orderedLogs.AddLast(logEntry);
-			UnityEngine.Debug.Log(messageToLog);
+			UnityEngine.Debug.Log(logEntry.message);
 		}
 
 		public static void LogWarning(KoLogger.LogEntry logEntry)
 		{
 			var logList = GetLogList(logEntry.category);
-			var messageToLog = logEntry.message;
 			logList.AddLast(logEntry);
 			orderedLogs.AddLast(logEntry);
-			UnityEngine.Debug.LogWarning(messageToLog);
+			UnityEngine.Debug.LogWarning(logEntry.message);
 		}
 
 		public static void LogError(KoLogger.LogEntry logEntry)
 		{
 			var logList = GetLogList(logEntry.category);
-			var messageToLog = logEntry.message;
 			logList.AddLast(logEntry);
 			orderedLogs.AddLast(logEntry);
-			UnityEngine.Debug.LogError(messageToLog);
+			UnityEngine.Debug.LogError(logEntry.message);
 		}
 
 		public static void LogException(System.Exception exception)
